@@ -12,7 +12,6 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.Core.Utils;
 using SolbeTec.Core;
 using Graphics;
-using Utils.IO;
 
 namespace ParticleSystemEditor.Inspector
 {
@@ -353,8 +352,8 @@ namespace ParticleSystemEditor.Inspector
                             // Ensure there is a unique name
                             copy_sprite.name = new_name;
 
-                            string source_dir = EvdaRenPath.GetDirectoryName(_preset.project.pathToYYP.String);
-                            string target_dir = EvdaRenPath.GetDirectoryName(ProjectInfo.Current.pathToYYP.String);
+                            string source_dir = YoYoPath.GetDirectoryName(_preset.project.pathToYYP.String);
+                            string target_dir = YoYoPath.GetDirectoryName(ProjectInfo.Current.pathToYYP.String);
 
                             GMProject.CopyResourceFiles(copy_sprite, source_dir, target_dir, sprite.name);
 

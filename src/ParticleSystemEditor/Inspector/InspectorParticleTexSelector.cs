@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SolbeTec.Core.Database;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -9,7 +8,6 @@ using SolbeTec.GUI.Gadgets.Resources;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Inspector;
 using SolbeTec.Plugins;
-using SolbeTec.Plugins.AssetBrowser;
 using SolbeTec.Plugins.ParticleSystemEditor;
 using SolbeTec.Resources;
 

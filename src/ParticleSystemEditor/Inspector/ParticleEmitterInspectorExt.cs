@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Encapsulators;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
 

@@ -1,7 +1,6 @@
 using System;
 using SolbeTec.Inspector;
 using SolbeTec.Resources;
-using SolbeTec.Shared.GUI;
 
 namespace ParticleSystemEditor.Inspector
 {

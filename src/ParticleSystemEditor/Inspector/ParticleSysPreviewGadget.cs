@@ -5,18 +5,10 @@ using SolbeTec.GUI.Styles;
 using SolbeTec.GUI;
 
 using SolbeTec.Core;
-using SolbeTec.Core.Windows;
-using SolbeTec.Core.Encapsulators;
-using SolbeTec.Core.Resources;
-using SolbeTec.Core.Events;
 using SolbeTec.Core.Utils;
-using SolbeTec.Core.Services;
-using SolbeTec.Core.Geometry;
 using SolbeTec.Resources;
 using SolbeTec.Inspector;
-using SolbeTec.Graphics.Scene;
 using SolbeTec.Graphics;
-using SolbeTec.Windows;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.ParticleSystemEditor;
 

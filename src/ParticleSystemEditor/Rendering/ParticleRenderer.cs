@@ -109,7 +109,7 @@ namespace ParticleSystemEditor.Rendering
                     texturepath = currentFrame.adapter<GMSpriteFrameAdapter>().GetCompositePath();
                 }
             }
-            else if (pt.texture != ePSysTexture.SHEEP)
+            else if (pt.texture != ePSysTexture.None)
             {
                 texturepath = GetParticleTypeTexture(pt.texture);
             }
@@ -137,7 +137,7 @@ namespace ParticleSystemEditor.Rendering
             // The lookup is filled in the callback rather than before this method returns, so
             // GetParticleTypeTexture yields null until the file listing has completed.
             FileSystem.GetFiles
-                ( EvdaRenPath.Combine(MacroExpansion.Expand("${runtimeLocation}"), kParticleImagesDir)
+                ( YoYoPath.Combine(MacroExpansion.Expand("${runtimeLocation}"), kParticleImagesDir)
                 , System.IO.SearchOption.TopDirectoryOnly
                 , (object _result, object _data) =>
                   {
@@ -147,7 +147,7 @@ namespace ParticleSystemEditor.Rendering
                           mParticleImageFiles = result.Where(_f => _f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)).ToArray();
                           foreach (var pst in Enum.GetValues<ePSysTexture>())
                           {
-                              if (pst != ePSysTexture.SHEEP)
+                              if (pst != ePSysTexture.None)
                               {
                                   string name = $"{pst.ToString()}.png";
                                   // Files are matched by a case-insensitive name suffix, and the

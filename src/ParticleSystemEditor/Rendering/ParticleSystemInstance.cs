@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec;
-using SolbeTec.Core.Log;
-using SolbeTec.Core.State;
 using SolbeTec.Graphics;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;

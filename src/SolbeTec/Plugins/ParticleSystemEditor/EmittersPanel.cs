@@ -465,7 +465,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 
 			this.m_messageDialog = ConfirmDialog.ShowDialog("OKCancelDialog", _result =>
 			{
-				if (_result == ConfirmDialog.eResult.OK)
+				if (_result == ConfirmDialog.eResult.Ok)
 				{
 					var selectedEmitters = this.SelectedEmitters;
 

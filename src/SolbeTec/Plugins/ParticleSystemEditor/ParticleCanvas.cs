@@ -368,6 +368,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 
             string projDir = YoYoPath.GetDirectoryName(currentProj.pathToYYP.String);
             var _path = YoYoPath.Combine(presetsFolder, exportProj.name, exportProj.GetPath());
+            exportProj.pathToYYP = _path;
             string destDir = YoYoPath.GetDirectoryName(_path);
 
             var particleResources = currentProj.GetResourcesByType<GMParticleSystem>();
@@ -486,7 +487,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
             sb.AppendLine($"//{_ps.name}");
             sb.AppendLine($"var _ps = part_system_create();");
             
-            bool drawOrder = (_ps.drawOrder == ePSysDrawOrder.OLDEST);
+            bool drawOrder = (_ps.drawOrder == ePSysDrawOrder.Oldest);
             sb.AppendLine($"part_system_draw_order(_ps, {GMBool(drawOrder)});");
 
             //Emitters
@@ -512,13 +513,13 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                 string shape;
                 switch (em.shape)
                 {
-                    case ePSysEmitterShape.ELLIPSE:
+                    case ePSysEmitterShape.Ellipse:
                         shape = "ps_shape_ellipse";
                         break;
-                    case ePSysEmitterShape.DIAMOND:
+                    case ePSysEmitterShape.Diamond:
                         shape = "ps_shape_diamond";
                         break;
-                    case ePSysEmitterShape.LINE:
+                    case ePSysEmitterShape.Line:
                         shape = "ps_shape_line";
                         break;
                     default:
@@ -529,10 +530,10 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                 string distr;
                 switch (em.distribution)
                 {
-                    case ePSysDistribution.GAUSSIAN: 
+                    case ePSysDistribution.Gaussian: 
                         distr = "ps_distr_gaussian"; 
                         break;
-                    case ePSysDistribution.INVERSE_GAUSSIAN: 
+                    case ePSysDistribution.Inverse: 
                         distr = "ps_distr_invgaussian"; 
                         break;
                     default:
@@ -541,7 +542,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                 }
                 sb.AppendLine($"part_emitter_region(_ps, {emit}, {regX1}, {regX2}, {regY1}, {regY2}, {shape}, {distr});");
 
-                string emitMethod = (em.mode == ePSysEmitMode.CONTINUOUS) ? "part_emitter_stream" : "part_emitter_burst";
+                string emitMethod = (em.mode == ePSysEmitMode.Stream) ? "part_emitter_stream" : "part_emitter_burst";
                 sb.AppendLine($"{emitMethod}(_ps, {emit}, {type}, {em.emitCount});");
 
                 // A delay is only written when either bound is non-zero, so emitters without a
@@ -554,7 +555,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 
                 // Intervals are only written for stream emitters; burst emitters fire once and
                 // have no interval.
-                if (em.mode == ePSysEmitMode.CONTINUOUS)
+                if (em.mode == ePSysEmitMode.Stream)
                 {
                     if (em.emitIntervalMin != 0 || em.emitIntervalMax != 0)
                     {

@@ -13,7 +13,6 @@ using SolbeTec.Resources;
 using SolbeTec.Utils;
 using SolbeTec.Core.Utils.Preferences;
 using ParticleSystemEditor.Rendering;
-using SolbeTec.User.UserPrefs;
 using SolbeTec.Inspector;
 using SolbeTec.GUI.Windows;
 
@@ -166,7 +165,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
         {
             // The preset project path is relative to the runtime location, not the user's project.
             string root = MacroExpansion.Expand("${runtimeLocation}");
-            string projectFile = RalvoVel.Combine(root, kParticlePresetProject);
+            string projectFile = YoYoPath.Combine(root, kParticlePresetProject);
             if (!FileIO.CheckFileExists(projectFile))
             {
                 Log.WriteLine(eLog.WARNING, "Failed to find particle presets project at: {0}", projectFile);

@@ -198,10 +198,10 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 
 			switch (this.EmitterShape)
 			{
-			 case ePSysEmitterShape.rect:      Scene.DrawQuad(_contentarea.x, _contentarea.y, _contentarea.w, _contentarea.h, this.ContentColour, null); break;
-			 case ePSysEmitterShape.line:      Scene.DrawLine(_contentarea.left, _contentarea.top, _contentarea.right, _contentarea.bottom, this.LineWidth, this.ContentColour); break;
-			 case ePSysEmitterShape.ellipse:   { point centre = _contentarea.Centre(); Scene.DrawEllipse(centre.x, centre.y, _contentarea.w * 0.5f, _contentarea.h * 0.5f, this.EllipseSmoothness, this.ContentColour); } break;
-			 case ePSysEmitterShape.diamond:   Scene.DrawDiamond(_contentarea.x, _contentarea.y, _contentarea.w, _contentarea.h, this.ContentColour, null); break;
+			 case ePSysEmitterShape.Rectangle:      Scene.DrawQuad(_contentarea.x, _contentarea.y, _contentarea.w, _contentarea.h, this.ContentColour, null); break;
+			 case ePSysEmitterShape.Line:      Scene.DrawLine(_contentarea.left, _contentarea.top, _contentarea.right, _contentarea.bottom, this.LineWidth, this.ContentColour); break;
+			 case ePSysEmitterShape.Ellipse:   { point centre = _contentarea.Centre(); Scene.DrawEllipse(centre.x, centre.y, _contentarea.w * 0.5f, _contentarea.h * 0.5f, this.EllipseSmoothness, this.ContentColour); } break;
+			 case ePSysEmitterShape.Diamond:   Scene.DrawDiamond(_contentarea.x, _contentarea.y, _contentarea.w, _contentarea.h, this.ContentColour, null); break;
 			}
 		}
 
