@@ -139,6 +139,7 @@ namespace SolbeTec.GUI
 			if (Destroyed)
 				return;
 			Destroyed = true;
+			WindowManager.LoseFocus(this);
 			Children.ToList().ForEach(_c => _c.Destroy());
 			OnDestroyed.Throw(this);
 			RemoveFromParent();
@@ -214,6 +215,13 @@ namespace SolbeTec.GUI
 					Desktop.Activate(tab);
 				g.OnFocus.Throw(true);
 			}
+		}
+
+		/// <summary>A destroyed gadget passes the focus to its parent, a closed window to the active tab.</summary>
+		internal static void LoseFocus(GUIBase _gadget)
+		{
+			if (Focused == _gadget)
+				Focused = _gadget.parent ?? Desktop.ActiveTab;
 		}
 
 		/// <summary>One frame of the IDE: process, lay out, then render the focused tab and the inspector.</summary>
