@@ -296,9 +296,12 @@ namespace SolbeTec.GUI.Layout
 			return new List<IGadget> { Build(XDocument.Load(PathOf(_name)).Root) };
 		}
 
+		private static Dictionary<string, Type> s_gadgetTypes;
+
 		private static GUIBase Build(XElement _element)
 		{
-			Type type = TypeFinder.Subclasses<GUIBase>().First(_t => _t.Name == _element.Name.LocalName);
+			s_gadgetTypes = s_gadgetTypes ?? TypeFinder.Subclasses<GUIBase>().GroupBy(_t => _t.Name).ToDictionary(_g => _g.Key, _g => _g.First());
+			Type type = s_gadgetTypes[_element.Name.LocalName];
 			var gadget = (GUIBase)Activator.CreateInstance(type, true);
 			gadget.Name = (string)_element.Attribute("name") ?? gadget.Name;
 			gadget.StyleName = (string)_element.Attribute("style") ?? gadget.StyleName;

@@ -96,6 +96,32 @@ namespace ParticleSystemEditor.Tests
 		}
 
 		[Fact]
+		public void GmlWritesSpritesSharedLinkedTypesPresetTargetsDelaysAndIntervals()
+		{
+			using (var host = new TestHost())
+			{
+				GMParticleSystem ps = host.System("ps_fire");
+				ps.AddEmitter("Smoke2", 3).linkedEmitter = host.Res<GMPSEmitter>("LibSmoke");
+				GMPSEmitter fire = host.Emitter("ps_fire", "Fire");
+				fire.spawnOnUpdateId = SolbeTec.Plugins.ParticleSystemEditor.ParticleEditorModule.GMPresetParticles.First(_p => _p.name == "Snow");
+				fire.spawnOnUpdateCount = 1;
+				GMPSEmitter sparks = host.Emitter("ps_fire", "Sparks");
+				sparks.emitDelayMin = 5;
+				sparks.emitDelayMax = 10;
+				sparks.emitDelayUnits = ePSEmitterTimeUnits.Seconds;
+				host.Run("open ps_fire", "click button_copygml");
+				string gml = SystemClipboard.Text;
+				Assert.Equal(4, gml.Split("part_type_create").Length - 1);
+				Assert.Contains("part_type_sprite(_ptype2, spr_spark, false, false, false)", gml);
+				Assert.Contains("part_type_step(_ptype1, 1, _ptype3);", gml);
+				Assert.Contains("part_type_shape(_ptype3, pt_shape_snow);", gml);
+				Assert.Contains("part_emitter_delay(_ps, _pemit2, 5, 10, time_source_units_seconds)", gml);
+				Assert.Contains("part_emitter_interval(_ps, _pemit3, 5, 10, time_source_units_frames);", gml);
+				Assert.Contains("part_emitter_stream(_ps, _pemit4, _ptype4, 2);", gml);
+			}
+		}
+
+		[Fact]
 		public void BackdropSettingsUpdateTheCanvasBackdrop()
 		{
 			using (var host = new TestHost())
