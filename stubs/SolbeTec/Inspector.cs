@@ -125,8 +125,14 @@ namespace SolbeTec.Inspector
 			Owner = this;
 		}
 
+		/// <summary>Shows the targets; targets already shown are only updated.</summary>
 		public void Inspect(IEnumerable<object> _targets)
 		{
+			if (_targets.SequenceEqual(Targets) && Content != null)
+			{
+				m_ext?.Update(this, Targets);
+				return;
+			}
 			Content?.Destroy();
 			(Preview as GUIBase)?.Destroy();
 			Content = null;
