@@ -74,12 +74,15 @@ namespace ParticleSystemEditor.Tests
 		}
 
 		[Fact]
-		public void ChangingEmitterModeRestartsThePreview()
+		public void ModeChangeAndAppliedPresetRestartThePreview()
 		{
 			using (var host = new TestHost())
 			{
 				host.Run("open ps_fire", "frames 10", "select Sparks", "click mode", "type Stream", "frames 1");
 				Assert.Equal(ePSysEmitMode.Stream, host.Emitter("ps_fire", "Sparks").mode);
+				Assert.Equal(6 * (3 + 10 + 2), Renderer.Vertices);
+				Assert.Contains(Renderer.Textures, _t => _t.Path.Contains("spr_spark"));
+				host.Run("frames 10", "pick presets Snow", "click ok", "frames 1");
 				Assert.Equal(6 * (3 + 10 + 2), Renderer.Vertices);
 			}
 		}
