@@ -24,16 +24,7 @@ namespace ParticleSystemEditor.Tests
 			Host = new Host(Path.Combine(Dir, "Sample", "Sample.yyp"), _runtime ?? Path.Combine(AppContext.BaseDirectory, "runtime"), _developer);
 		}
 
-		public static void CopyFolder(string _src, string _dst)
-		{
-			Directory.CreateDirectory(_dst);
-			foreach (string file in Directory.GetFiles(_src, "*", SearchOption.AllDirectories))
-			{
-				string target = Path.Combine(_dst, Path.GetRelativePath(_src, file));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				File.Copy(file, target, true);
-			}
-		}
+		public static void CopyFolder(string _src, string _dst) { FileIO.CopyFolder(_src, _dst, null); }
 
 		/// <summary>Runs host commands, one a line; returns what they print.</summary>
 		public string Run(params string[] _lines) { return string.Concat(_lines.Select(Host.Execute)); }
