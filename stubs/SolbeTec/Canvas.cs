@@ -201,11 +201,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		public IWindowInterface WindowInterface { get; set; }
 		public CanvasAction MouseAction { get; set; }
 		public GUILayout Layout { get; } = new GUILayout();
+		/// <summary>The canvas's area on the screen.</summary>
+		public rect View { get; set; } = WindowManager.Screen;
 		public rect ViewportBounds { get; private set; }
 		public CanvasImageItem BackdropImage => canvasBackdropImage;
 		public IReadOnlyList<CanvasItem> Items => m_allItemsInCanvas;
 		public IEnumerable<CanvasItem> SelectedItems => m_allItemsInCanvas.Where(_i => _i.IsSelected).ToList();
-		public bool IgnoringChanges => m_ignoreChanges > 0;
 
 		public WeakEvent<Action> OnSelectionChanged { get; } = new WeakEvent<Action>();
 		public WeakEvent<Action> OnApplyAutoRecord { get; } = new WeakEvent<Action>();
@@ -298,7 +299,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 		{
 			UpdateViewportGizmo();
 			rect bounds = ViewportBounds;
-			Layout.ClipScale = bounds.w > 0 && bounds.h > 0 ? Math.Min(800 / bounds.w, 600 / bounds.h) : 1;
+			Layout.ClipScale = bounds.w > 0 && bounds.h > 0 ? Math.Min(View.w / bounds.w, View.h / bounds.h) : 1;
 			Layout.ClipOffsetX = bounds.x;
 			Layout.ClipOffsetY = bounds.y;
 		}
@@ -329,7 +330,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 			canvasBackdropImage?.Render(_deltatime, Layout);
 			foreach (CanvasItem item in m_allItemsInCanvas.Where(_i => _i.Visible).ToList())
 				item.Render(_deltatime, Layout);
-			RenderLayer_Overlays(_deltatime, new rect(0, 0, 800, 600));
+			RenderLayer_Overlays(_deltatime, View);
 			RequireRender = false;
 		}
 

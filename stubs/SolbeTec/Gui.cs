@@ -49,7 +49,6 @@ namespace SolbeTec.GUI
 		/// <summary>The property that a layout's bind attribute names.</summary>
 		public string Bind { get; set; }
 		public object BoundObject { get; private set; }
-		public InspectableAttribute Inspectable { get; private set; }
 		public IEnumerable<object> InspectableInvocationTargets { get; private set; } = new object[0];
 
 		protected bool m_deactivated;
@@ -120,7 +119,6 @@ namespace SolbeTec.GUI
 
 		public virtual void BindInspectable(InspectableAttribute _inspectable, bool _recurse = true)
 		{
-			Inspectable = _inspectable;
 			if (_recurse)
 				Children.ForEach(_c => _c.BindInspectable(_inspectable, _recurse));
 		}
@@ -175,6 +173,8 @@ namespace SolbeTec.GUI
 		public static GUIBase Focused { get; private set; }
 		public static WeakEvent<Action<TimeSpan>> OnProcess { get; } = new WeakEvent<Action<TimeSpan>>();
 		public static WeakEvent<Action> OnPostLayout { get; } = new WeakEvent<Action>();
+		/// <summary>The area that a tab's gadgets are laid out in.</summary>
+		public static rect Screen { get; } = new rect(0, 0, 800, 600);
 
 		private readonly object m_module;
 
@@ -229,9 +229,8 @@ namespace SolbeTec.GUI
 		{
 			IDE.DeltaTime = _delta;
 			OnProcess.Throw(_delta);
-			var view = new rect(0, 0, 800, 600);
 			foreach (GUIBase g in Desktop.ActiveTab?.Descendants().ToList() ?? new List<GUIBase>())
-				g.OnLayoutUpdate.Throw(true, view, view);
+				g.OnLayoutUpdate.Throw(true, Screen, Screen);
 			OnPostLayout.Throw();
 			Renderer.BeginFrame();
 			Desktop.ActiveTab?.Descendants().OfType<SequenceCanvas>().ToList().ForEach(_c => _c.Render(_delta));
