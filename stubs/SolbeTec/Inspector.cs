@@ -133,6 +133,7 @@ namespace SolbeTec.Inspector
 				m_ext?.Update(this, Targets);
 				return;
 			}
+			Watch(false);
 			Content?.Destroy();
 			(Preview as GUIBase)?.Destroy();
 			Content = null;
@@ -141,6 +142,7 @@ namespace SolbeTec.Inspector
 			IsDeactivated = false;
 			DisabledProperties.Clear();
 			Targets = _targets.ToList();
+			Watch(true);
 			object first = Targets.FirstOrDefault();
 			if (first == null)
 				return;
@@ -180,6 +182,35 @@ namespace SolbeTec.Inspector
 						m_ext?.Update(this, Targets);
 					});
 			}
+		}
+
+		private void Watch(bool _watch)
+		{
+			foreach (ResourceBase res in Targets.OfType<ResourceBase>())
+				if (_watch)
+					res.StartWatchingForChange(TargetChanged);
+				else
+					res.StopWatchingForChange(TargetChanged);
+		}
+
+		/// <summary>A shown target changed: updates the rules and re-reads each bound gadget's value.</summary>
+		private void TargetChanged(object _sender, string _property)
+		{
+			m_ext?.Update(this, Targets);
+			foreach (GUIBase gadget in Content?.Descendants().Where(_g => _g.Bind != null).ToList() ?? new List<GUIBase>())
+			{
+				PropertyInfo prop = Targets[0].GetType().GetProperty(gadget.Bind);
+				if (prop != null && gadget is IInspectorInputGadget input)
+					input.ValueFromString(ValueText.ToText(prop.GetValue(Targets[0])));
+				else if (prop != null && gadget is SolbeTec.GUI.Gadgets.Inspector.InspectorAssetRefNew)
+					gadget.FindGadget<SolbeTec.GUI.Gadgets.Resources.ResourceButton>("resource_button", false).Label = (prop.GetValue(Targets[0]) as ResourceBase)?.name;
+			}
+		}
+
+		public override void Destroy()
+		{
+			Watch(false);
+			base.Destroy();
 		}
 
 		/// <summary>Deactivates the input gadgets.</summary>

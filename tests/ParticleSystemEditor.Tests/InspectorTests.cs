@@ -27,6 +27,8 @@ namespace ParticleSystemEditor.Tests
 				host.Run("open ps_fire", "select Fire");
 				Assert.Equal(new[] { "headPosition", "spriteAnimate", "spriteRandom", "spriteStretch" }, Inspector.DisabledProperties.OrderBy(_p => _p));
 				Assert.All(Inspector.GetCategoryGadgets(), _c => Assert.True(_c.CategoryIcon.RequestDisabled));
+				host.Run("pick spriteId spr_spark");
+				Assert.Empty(Inspector.DisabledProperties);
 				host.Run("select Sparks");
 				Assert.Equal(new[] { "emitIntervalMax", "emitIntervalMin", "emitIntervalUnits" }, Inspector.DisabledProperties.OrderBy(_p => _p));
 				host.Run("select Fire Sparks Smoke");
@@ -81,6 +83,7 @@ namespace ParticleSystemEditor.Tests
 				host.Run("pick presets Stars", "click ok");
 				GMSprite copy = host.Res<GMSprite>("Stars_spr_star");
 				Assert.Same(copy, host.Emitter("ps_fire", "Fire").spriteId);
+				Assert.Equal("Stars_spr_star", Gadget<GUIBase>("spriteId").FindGadget<ResourceButton>("resource_button", true).Caption);
 				Assert.True(File.Exists(Path.Combine(host.Dir, "Sample", "sprites", "Stars_spr_star", "0.png")));
 				PreferencesManager.Set(ParticleEditorSettings.PresetApplyConfirmPref, ConfirmDialog.eStandardAcceptancePreference.ALWAYS_OK);
 				host.Run("select Sparks", "pick presets Stars");
