@@ -179,7 +179,6 @@ namespace SolbeTec.Inspector
 					{
 						foreach (object target in Targets)
 							_prop.SetValue(target, ValueText.FromString(_value, _prop.PropertyType));
-						m_ext?.Update(this, Targets);
 					});
 			}
 		}
