@@ -112,13 +112,13 @@ namespace ParticleSystemEditor.Tests
 		}
 
 		[Fact]
-		public void SpawnPickerListsNoneThenPresetsThenEmittersButNotTheLinkedOne()
+		public void SpawnPickerListsNoneThenPresetsThenEmittersButNotItselfOrTheLinkedOne()
 		{
 			using (var host = new TestHost())
 			{
 				host.Run("open ps_fire", "select Smoke");
 				var button = Gadget<InspectorAssetRefParticles>("spawnOnDeathId").FindGadget<ResourceButton>("resource_button", true);
-				Assert.Equal(new[] { "none", "Explosion", "Snow", "Stars", "Fire", "Sparks", "Smoke", "Drops", "Splash" }, button.ListItems().Select(_i => _i.Text));
+				Assert.Equal(new[] { "none", "Explosion", "Snow", "Stars", "Fire", "Sparks", "Drops", "Splash" }, button.ListItems().Select(_i => _i.Text));
 				host.Run("pick spawnOnDeathId Snow");
 				GMPSEmitter smoke = host.Emitter("ps_fire", "Smoke");
 				Assert.Equal("Snow", smoke.spawnOnDeathId.name);

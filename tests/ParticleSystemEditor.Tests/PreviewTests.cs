@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.Graphics;
@@ -95,6 +96,14 @@ namespace ParticleSystemEditor.Tests
 				host.Run("open ps_fire", "click button_copygml");
 				Assert.StartsWith("//ps_fire\nvar _ps = part_system_create();", SystemClipboard.Text.Replace("\r", ""));
 				Assert.Equal("Particle system GML copied to the clipboard", StudioConsole.Lines.Last());
+				// A comma decimal separator must not reach the numbers in the script's argument lists.
+				host.Emitter("ps_fire", "Fire").sizeMin = 0.25f;
+				CultureInfo culture = CultureInfo.CurrentCulture;
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				host.Run("click button_copygml");
+				CultureInfo.CurrentCulture = culture;
+				Assert.Contains("part_type_size(_ptype1, 0.25, ", SystemClipboard.Text);
+				Assert.DoesNotMatch(@"\d,\d", SystemClipboard.Text);
 			}
 		}
 

@@ -29,7 +29,7 @@ namespace ParticleSystemEditor.Inspector
                     // Every object being edited is assumed to be a GMPSEmitter; any other object
                     // gives null and fails on linkedEmitter.
                     var targets = InspectableInvocationTargets.Select(_obj => (_obj as GMPSEmitter));
-                    if (targets.Any(_em => _em.linkedEmitter == _res))
+                    if (targets.Any(_em => _em == _res || _em.linkedEmitter == _res))
                     { //Can't select as link because it would de-sync
                         return false;
                     }

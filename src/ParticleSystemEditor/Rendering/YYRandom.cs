@@ -15,7 +15,7 @@ namespace ParticleSystemEditor.Rendering
             uint e = x^d^(x << 16)^(d << 15);
             d = state[(g_RndIndex + 9) & 15];
             d ^= (d >> 11);
-            x = state[(g_RndIndex + 9) & 15];
+            x = state[g_RndIndex] = e^d;
             uint f = x^((x << 5) & s_nRandomPoly);
             g_RndIndex = (g_RndIndex + 15) & 15;
             x = state[g_RndIndex];

@@ -199,6 +199,9 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 			m_contextMenu?.Destroy();
 			m_contextMenu = null;
 
+			m_panelContextMenu?.Destroy();
+			m_panelContextMenu = null;
+
 			m_messageDialog?.Destroy();
 			m_messageDialog = null;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using SolbeTec.FileAPI;
@@ -540,7 +541,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                         distr = "ps_distr_linear";
                         break;
                 }
-                sb.AppendLine($"part_emitter_region(_ps, {emit}, {regX1}, {regX2}, {regY1}, {regY2}, {shape}, {distr});");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"part_emitter_region(_ps, {emit}, {regX1}, {regX2}, {regY1}, {regY2}, {shape}, {distr});");
 
                 string emitMethod = (em.mode == ePSysEmitMode.Stream) ? "part_emitter_stream" : "part_emitter_burst";
                 sb.AppendLine($"{emitMethod}(_ps, {emit}, {type}, {em.emitCount});");
@@ -550,7 +551,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                 if (em.emitDelayMin != 0 || em.emitDelayMax != 0)
                 {
                     string timeSrc = PTimeUnitToGML(em.emitDelayUnits);
-                    sb.AppendLine($"part_emitter_delay(_ps, {emit}, {em.emitDelayMin}, {em.emitDelayMax}, {timeSrc})");
+                    sb.AppendLine(CultureInfo.InvariantCulture, $"part_emitter_delay(_ps, {emit}, {em.emitDelayMin}, {em.emitDelayMax}, {timeSrc})");
                 }
 
                 // Intervals are only written for stream emitters; burst emitters fire once and
@@ -560,7 +561,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                     if (em.emitIntervalMin != 0 || em.emitIntervalMax != 0)
                     {
                         string timeSrc = PTimeUnitToGML(em.emitIntervalUnits);
-                        sb.AppendLine($"part_emitter_interval(_ps, {emit}, {em.emitIntervalMin}, {em.emitIntervalMax}, {timeSrc});");
+                        sb.AppendLine(CultureInfo.InvariantCulture, $"part_emitter_interval(_ps, {emit}, {em.emitIntervalMin}, {em.emitIntervalMax}, {timeSrc});");
                     }
                 }
             }
@@ -604,17 +605,17 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
             }
 
             //Particle appearance
-            sb.AppendLine($"part_type_size({type}, {em.sizeMin}, {em.sizeMax}, {em.sizeIncrease}, {em.sizeWiggle});");
-            sb.AppendLine($"part_type_scale({type}, {em.scaleX}, {em.scaleY});");
-            sb.AppendLine($"part_type_speed({type}, {em.speedMin}, {em.speedMax}, {em.speedIncrease}, {em.speedWiggle});");
-            sb.AppendLine($"part_type_direction({type}, {em.directionMin}, {em.directionMax}, {em.directionIncrease}, {em.directionWiggle});");
-            sb.AppendLine($"part_type_gravity({type}, {em.gravityForce}, {em.gravityDirection});");
-            sb.AppendLine($"part_type_orientation({type}, {em.orientationMin}, {em.orientationMax}, {em.orientationIncrease}, {em.orientationWiggle}, {GMBool(em.orientationRelative)});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_size({type}, {em.sizeMin}, {em.sizeMax}, {em.sizeIncrease}, {em.sizeWiggle});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_scale({type}, {em.scaleX}, {em.scaleY});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_speed({type}, {em.speedMin}, {em.speedMax}, {em.speedIncrease}, {em.speedWiggle});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_direction({type}, {em.directionMin}, {em.directionMax}, {em.directionIncrease}, {em.directionWiggle});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_gravity({type}, {em.gravityForce}, {em.gravityDirection});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_orientation({type}, {em.orientationMin}, {em.orientationMax}, {em.orientationIncrease}, {em.orientationWiggle}, {GMBool(em.orientationRelative)});");
             
             sb.AppendLine($"part_type_colour3({type}, {GMColour(em.startColour)}, {GMColour(em.midColour)}, {GMColour(em.endColour)});");
             sb.AppendLine($"part_type_alpha3({type}, {GMAlpha(em.startColour)}, {GMAlpha(em.midColour)}, {GMAlpha(em.endColour)});");
             sb.AppendLine($"part_type_blend({type}, {GMBool(em.additiveBlend)});");
-            sb.AppendLine($"part_type_life({type}, {em.lifetimeMin}, {em.lifetimeMax});");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"part_type_life({type}, {em.lifetimeMin}, {em.lifetimeMax});");
 
             // The type is recorded before the spawn targets are written, so an emitter that spawns
             // itself, or a loop of emitters, finds its type in the map and the recursion stops.
@@ -679,7 +680,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
         {
             // The alpha is taken from the top byte and scaled to 0..1; 0x80 gives 128/255, written
             // as 0.502.
-            return (((ucol & 0xFF000000) >> 24) / 255f).ToString("0.###");
+            return (((ucol & 0xFF000000) >> 24) / 255f).ToString("0.###", CultureInfo.InvariantCulture);
         }
 
         static string PTextureToGML(ePSysTexture _tex)

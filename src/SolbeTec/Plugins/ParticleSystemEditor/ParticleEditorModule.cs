@@ -355,8 +355,11 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
             // Store the particle system so that we know which to edit
             this.ParticleSystem = ps;
 
-            // Create the editor tab either in the current workspace  or as a child of a custom workspace
-            TabItem editorTab = _workspace ?? m_ide.WindowManager.OpenDesktopTab(m_ParticleSystem.name, true);
+            // Create the editor tab either in the current workspace  or in a custom workspace, which
+            // is focused first so that the new tab opens in it
+            if (_workspace != null)
+                m_ide.WindowManager.SetFocus(_workspace, true);
+            TabItem editorTab = m_ide.WindowManager.OpenDesktopTab(m_ParticleSystem.name, true);
             // ParticleSystem must be assigned before the tab is opened, because its name becomes
             // the tab title.
             m_editorTab = editorTab;
