@@ -299,7 +299,7 @@ namespace ParticleSystemEditor.Inspector
                         ApplyPresetEmitter(psys, selected);
                     }
                                                         },
-                                                        "ParticleEd_ApplyPresetMessage", "ParticleEd_ApplyPresetTitle", "cloud.ParticleEditor.Confirm Dialogs.presetApplyConfirm", true, -1, null);
+                                                        "ParticleEd_ApplyPresetMessage", "ParticleEd_ApplyPresetTitle", ParticleEditorSettings.PresetApplyConfirmPref, true, -1, null);
 
             if (m_messageDialog != null)
             {

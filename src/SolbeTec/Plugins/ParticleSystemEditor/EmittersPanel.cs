@@ -188,7 +188,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 			if (SnappableOrientation != SnappableOrientationDefault)
 			{
 				// Save orientation pref
-				PreferencesManager.Set("cloud.ParticleEditor.emittersPanelOrientation", SnappableOrientation);
+				PreferencesManager.Set(ParticleEditorSettings.EmittersPanelOrientationPref, SnappableOrientation);
 				PreferencesManager.Save("${user_directory}", true);
 			}
 
@@ -489,7 +489,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 						this.Populate();
 					}
 				}
-			}, "ParticleEd_Unlink_Message", "ParticleEd_Unlink_Title", "cloud.ParticleEditor.Confirm Dialogs.unlinkConfirm");
+			}, "ParticleEd_Unlink_Message", "ParticleEd_Unlink_Title", ParticleEditorSettings.UnlinkConfirmPref);
 
 			if (m_messageDialog != null)
 			{
@@ -682,7 +682,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
 			this.SnappableGridLayout = new GridLayout(180f, eGridLayoutMode.Width_Fill, true);
 
 			// determine which orientation
-			eSnappableWidgetOrientation orientation = PreferencesManager.Get<eSnappableWidgetOrientation>("cloud.ParticleEditor.emittersPanelOrientation");
+			eSnappableWidgetOrientation orientation = PreferencesManager.Get<eSnappableWidgetOrientation>(ParticleEditorSettings.EmittersPanelOrientationPref);
 
 			// The stored orientation also becomes the default, which Destroy compares against to
 			// decide whether to save.
