@@ -329,7 +329,7 @@ namespace ParticleSystemEditor.Inspector
                 // Sprite must be valid in the current project through copy
                 if (_preset.project != project && _preset.spriteId != null)
                 {
-                    GMSprite sprite = _preset.spriteId as GMSprite;
+                    GMSprite sprite = _preset.spriteId;
 
                     GMSprite add_sprite = null;
 
@@ -490,7 +490,7 @@ namespace ParticleSystemEditor.Inspector
                 return;
             }
 
-            GMProject project = ProjectInfo.Current as GMProject;
+            GMProject project = ProjectInfo.Current;
 
             // Library names are compared without regard to case, so "Fire" and "fire" clash and
             // the user must confirm the overwrite.
@@ -538,7 +538,7 @@ namespace ParticleSystemEditor.Inspector
                 return;
             }
 
-            GMProject project = ProjectInfo.Current as GMProject;
+            GMProject project = ProjectInfo.Current;
             GMParticleSystem psys = EmitterRes?.parent as GMParticleSystem;
             if (psys == null)
             {

@@ -174,7 +174,7 @@ namespace ParticleSystemEditor.Inspector
                     m_value = value;
 
                     // assume gadget, which is not ideal, but faster
-                    GUIBase found = m_stack.StackedGadgets.Find(_g => _g.Tag is ePSysTexture && ((ePSysTexture)_g.Tag) == m_value);
+                    GUIBase found = m_stack.StackedGadgets.Find(_g => _g.Tag is ePSysTexture texture && texture == m_value);
 
                     if (m_selectedItem != null)
                     {

@@ -34,7 +34,7 @@ namespace ParticleSystemEditor.Inspector
     {
       // Any locked emitter among the targets deactivates the whole module for the entire
       // multi-selection.
-      bool isLockedEmitter = _targets.Any(_obj => _obj as GMPSEmitter != null && ((GMPSEmitter)_obj).locked);
+      bool isLockedEmitter = _targets.Any(_obj => _obj is GMPSEmitter emitter && emitter.locked);
 
       _module.Deactivate(isLockedEmitter);
 
@@ -43,7 +43,7 @@ namespace ParticleSystemEditor.Inspector
       if(gadgets?.Any() == true)
       {
         // Icons stay enabled if at least one selected target is a linked emitter.
-        bool embedded = _targets.Any(_obj => _obj as GMPSEmitter != null && ((GMPSEmitter)_obj).IsLinkedEmitter);
+        bool embedded = _targets.Any(_obj => _obj is GMPSEmitter emitter && emitter.IsLinkedEmitter);
         foreach(var icon in gadgets.Select(_cat => _cat.CategoryIcon).Where(_img => _img != null))
         {
           icon.RequestDisabled = !embedded;
@@ -55,14 +55,14 @@ namespace ParticleSystemEditor.Inspector
       {
         // Sprite options stay enabled while any target has a sprite; they grey out only when none
         // do.
-        var disable = !_targets.Any(_obj => (_obj as GMPSEmitter != null && ((GMPSEmitter)_obj).spriteId != null));
+        var disable = !_targets.Any(_obj => _obj is GMPSEmitter emitter && emitter.spriteId != null);
         _module.DisableProperty("headPosition", disable);
         _module.DisableProperty("spriteAnimate", disable);
         _module.DisableProperty("spriteStretch", disable);
         _module.DisableProperty("spriteRandom", disable);
 
         // Interval options apply only to stream mode; enabled while any target streams.
-        disable = !_targets.Any(_obj => (_obj as GMPSEmitter != null && ((GMPSEmitter)_obj).mode == ePSysEmitMode.Stream));
+        disable = !_targets.Any(_obj => _obj is GMPSEmitter emitter && emitter.mode == ePSysEmitMode.Stream);
         _module.DisableProperty("emitIntervalMin", disable);
         _module.DisableProperty("emitIntervalMax", disable);
         _module.DisableProperty("emitIntervalUnits", disable);

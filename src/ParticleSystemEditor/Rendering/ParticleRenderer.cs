@@ -83,7 +83,7 @@ namespace ParticleSystemEditor.Rendering
                 }
                 else if (pt.spriteStretch)
                 {
-                    index = _p.SpriteStartFrame + (int)((float)count*_p.age/_p.lifetime);
+                    index = _p.SpriteStartFrame + (int)(count*_p.age/_p.lifetime);
                 }
                 else
                 {
@@ -149,7 +149,7 @@ namespace ParticleSystemEditor.Rendering
                           {
                               if (pst != ePSysTexture.None)
                               {
-                                  string name = $"{pst.ToString()}.png";
+                                  string name = $"{pst}.png";
                                   // Files are matched by a case-insensitive name suffix, and the
                                   // first match wins; an enum value with no matching png is stored
                                   // as null, so the lookup still returns null for it.

@@ -45,7 +45,7 @@ namespace ParticleSystemEditor.Rendering
                 // Linear congruential step used only to fill the sixteen state words from the
                 // seed.
                 uint X = ((srt * 214013) + 2531011);
-                srt = ((X >> 16) & 0x7fffffff) | 0;
+                srt = (X >> 16) & 0x7fffffff;
                 state[ii] = srt;
             }
 
