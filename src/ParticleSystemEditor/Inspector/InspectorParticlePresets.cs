@@ -408,8 +408,7 @@ namespace ParticleSystemEditor.Inspector
             Button cancel = win.FindGadget<Button>("button_cancel", true);
             Button save = win.FindGadget<Button>("button_save", true);
 
-            string emitter_name = EmitterRes.name;
-            text.Text = emitter_name;
+            text.Text = EmitterRes.name;
 
             cancel.OnButtonClick.DoEveryTime(() =>
             {
@@ -528,8 +527,7 @@ namespace ParticleSystemEditor.Inspector
         }
 
         /// <summary>
-        /// Saving links the emitter into the library under the name. _overwriteEmitter and project
-        /// are not used.
+        /// Saving links the emitter into the library under the name. _overwriteEmitter is not used.
         /// </summary>
         private void SaveAsPreset(string _presetName, GMPSEmitter _overwriteEmitter = null)
         {
@@ -538,7 +536,6 @@ namespace ParticleSystemEditor.Inspector
                 return;
             }
 
-            GMProject project = ProjectInfo.Current;
             GMParticleSystem psys = EmitterRes?.parent as GMParticleSystem;
             if (psys == null)
             {

@@ -202,7 +202,6 @@ namespace ParticleSystemEditor.Rendering
                 if (!Emitters.TryGetValue(emitter, out einst))
                 {
                     einst = new EmitterInstance(emitter);
-                    plist = einst.Particles;
                     Emitters[emitter] = einst;
                 }
 
@@ -599,23 +598,21 @@ namespace ParticleSystemEditor.Rendering
             }
         }
 
-        private void SpawnParticles(float x, float y, GMPSEmitter type, int count, List<Particle> plist, GMPSEmitter _srcEmitter = null)
+        private void SpawnParticles(float x, float y, GMPSEmitter emitter, int count, List<Particle> plist, GMPSEmitter _srcEmitter = null)
         {
             if (count <= 0)
             {
                 return;
             }
 
-            GMPSEmitter emitter = type;
-
             List<Particle> plistnew = new List<Particle>(count);
             while (count-- > 0)
             {
                 Particle p = new Particle();
-                p.ParticleType = type;
+                p.ParticleType = emitter;
                 // SourceEmitter records which emitter caused a spawn; a normal emission points at
                 // itself.
-                p.SourceEmitter = _srcEmitter ?? type;
+                p.SourceEmitter = _srcEmitter ?? emitter;
 
                 p.X = x;
                 p.Y = y;

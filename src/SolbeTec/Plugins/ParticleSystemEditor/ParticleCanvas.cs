@@ -274,15 +274,9 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
         /// </summary>
         void UpdateEmitterItems()
         {
-            var selected_emitters =
-                m_allItemsInCanvas
-                .Where(_item=>_item is ParticleEditor_CanvasEmitter)
-                .Select(_em => (ParticleEditor_CanvasEmitter)_em)
-                .ToList();
-
             // Works on a copy because matched items are removed from this list while the emitter
             // list is walked.
-            List<ParticleEditor_CanvasEmitter> old_item_list = selected_emitters.ToList();
+            List<ParticleEditor_CanvasEmitter> old_item_list = m_allItemsInCanvas.OfType<ParticleEditor_CanvasEmitter>().ToList();
             foreach (var item in old_item_list)
             {
                 m_allItemsInCanvas?.Remove(item);
@@ -447,7 +441,6 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                                            foreach (GMSprite sprite in spritesToCopy)
                                            {
                                                string spriteFolder = sprite?.GetDirectory();
-                                               string baseDir = spriteFolder;
 
                                                if (!string.IsNullOrEmpty(spriteFolder))
                                                {
@@ -455,7 +448,7 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
                                                    // relative path is used under both the source
                                                    // project and the export folder.
                                                    string srcDir = FileIO.PathCombine(projDir, spriteFolder);
-                                                   string dstDir = FileIO.PathCombine(destDir, baseDir);
+                                                   string dstDir = FileIO.PathCombine(destDir, spriteFolder);
 
                                                    // Copy sprite folder from project to working directory.
                                                    FileIO.CopyFolder(srcDir, dstDir, ".yy");
@@ -576,15 +569,13 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
         private string WriteParticleType(GMPSEmitter em, StringBuilder sb)
         {
             //Check if we've already written this particle type
-            var linkedEm = em.linkedEmitter ?? em;
-            var referenceEm = linkedEm;
+            var referenceEm = em.linkedEmitter ?? em;
             if (ms_emitterWriteMap.TryGetValue(referenceEm, out var type))
                 return type;
             
             ms_ptype_index++;
-            int index = ms_ptype_index;
             
-            type = $"_ptype{index}";
+            type = $"_ptype{ms_ptype_index}";
             sb.AppendLine($"var {type} = part_type_create();");
 
             //Particle Shape

@@ -359,10 +359,9 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
             // is focused first so that the new tab opens in it
             if (_workspace != null)
                 m_ide.WindowManager.SetFocus(_workspace, true);
-            TabItem editorTab = m_ide.WindowManager.OpenDesktopTab(m_ParticleSystem.name, true);
             // ParticleSystem must be assigned before the tab is opened, because its name becomes
             // the tab title.
-            m_editorTab = editorTab;
+            m_editorTab = m_ide.WindowManager.OpenDesktopTab(m_ParticleSystem.name, true);
 
             // Removed again in Dispose. Until then, OpenResources focuses this tab instead of
             // opening another.
@@ -680,8 +679,6 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
             }
             // Create tab in main window.
             var currentWorkspace = m_ide.WindowManager.CurrentWorkspace;
-
-            _ = ProjectManager.Current;
             // The resource lookup waits for layout restore to complete. It is looked up by name,
             // so a renamed or removed system deactivates the module instead. The workspace was
             // captured before the deferral.
