@@ -43,10 +43,10 @@ namespace ParticleSystemEditor.Inspector
       if(gadgets?.Any() == true)
       {
         // Icons stay enabled if at least one selected target is a linked emitter.
-        bool embedded = _targets.Any(_obj => _obj is GMPSEmitter emitter && emitter.IsLinkedEmitter);
+        bool anyLinked = _targets.Any(_obj => _obj is GMPSEmitter emitter && emitter.IsLinkedEmitter);
         foreach(var icon in gadgets.Select(_cat => _cat.CategoryIcon).Where(_img => _img != null))
         {
-          icon.RequestDisabled = !embedded;
+          icon.RequestDisabled = !anyLinked;
         }
       }
 

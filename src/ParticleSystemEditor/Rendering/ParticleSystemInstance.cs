@@ -318,10 +318,10 @@ namespace ParticleSystemEditor.Rendering
             }
 
             //If we havent emitted anything all time, we wont be re-rendering the particlesystem, which breaks everything.
-            bool stop = (particleCount > 0 || m_lastParticleCount > 0);
+            bool anyAlive = (particleCount > 0 || m_lastParticleCount > 0);
 
             m_lastParticleCount = particleCount;
-            return stop;
+            return anyAlive;
         }
         
         #endregion
@@ -461,7 +461,7 @@ namespace ParticleSystemEditor.Rendering
             p.actualsize += emitter.sizeIncrease;
             if (p.actualsize < 0) 
                 p.actualsize = 0;
-            // orientation wiggle
+            // size wiggle
             float wigglerange = ((p.age + 2 * p.random) % 16f) * (1.0f / 4.0f);
             if (wigglerange > 2) wigglerange = 4 - wigglerange;
             p.Size = p.actualsize + (wigglerange - 1) * emitter.sizeWiggle;
@@ -707,11 +707,11 @@ namespace ParticleSystemEditor.Rendering
             B1 = (byte)((color2 >> 16) & 0xff);
             A1 = (byte)((color2 >> 24) & 0xff);
 
-            float client = 1 - value;
-            byte Rnew = (byte)Math.Round((R0 * client) + (R1 * value));
-            byte Gnew = (byte)Math.Round((G0 * client) + (G1 * value));
-            byte Bnew = (byte)Math.Round((B0 * client) + (B1 * value));
-            byte Anew = (byte)Math.Round((A0 * client) + (A1 * value));
+            float inverseValue = 1 - value;
+            byte Rnew = (byte)Math.Round((R0 * inverseValue) + (R1 * value));
+            byte Gnew = (byte)Math.Round((G0 * inverseValue) + (G1 * value));
+            byte Bnew = (byte)Math.Round((B0 * inverseValue) + (B1 * value));
+            byte Anew = (byte)Math.Round((A0 * inverseValue) + (A1 * value));
 
             return ((uint)Anew) << 24 | ((uint)Bnew) << 16 | ((uint)Gnew) << 8 | Rnew;
         }
@@ -728,7 +728,7 @@ namespace ParticleSystemEditor.Rendering
 
             GMParticleSystem psys = ParticleSystem;
             
-            bool toggle = false;
+            bool additiveBlendOn = false;
             // Emitters are drawn from last to first, so earlier emitters in the list end up on
             // top.
             for (int e = psys.emitters.Count - 1; e >= 0; e--)
@@ -792,11 +792,11 @@ namespace ParticleSystemEditor.Rendering
                             pb.End(true);
                         }
                         sprite = tp;
-                        const int add = 6;
+                        const int verticesPerParticle = 6;
                         int expectedParticles = 256;
                         // Capacity hint only: six vertices per particle for at most 256 particles
                         // at a time.
-                        int primMax = add * Math.Min(expectedParticles, plist.Count);
+                        int primMax = verticesPerParticle * Math.Min(expectedParticles, plist.Count);
                         pb = new PrimitiveBuilder<VertexFormatXYCUV>(ePrimType.TriangleList, primMax, "DrawParticleSystem")
                                 .SetTexture1(sprite);
                     }
@@ -812,15 +812,15 @@ namespace ParticleSystemEditor.Rendering
                     float spriteheight = sprite.height;
                     bool isadditive = lastpEmitter.additiveBlend;
                     // commit graphics
-                    if (!toggle && isadditive)
+                    if (!additiveBlendOn && isadditive)
                     {
                         SetAdditiveBlend();
                     }
-                    else if (toggle && !isadditive)
+                    else if (additiveBlendOn && !isadditive)
                     {
                         SetDefaultBlend();
                     }
-                    toggle = isadditive;
+                    additiveBlendOn = isadditive;
 
                     float imgwidth = spritewidth * p.Size * p.ScaleX;
                     float imgheight = spriteheight * p.Size * p.ScaleY;
@@ -851,15 +851,15 @@ namespace ParticleSystemEditor.Rendering
                     {
                         drotation = MathHelper.DegreesToRadians(p.Orientation);
 
-                        float ic = (float) Math.Cos(drotation);
-                        float is1 = (float) Math.Sin(drotation);
+                        float cosine = (float) Math.Cos(drotation);
+                        float sine = (float) Math.Sin(drotation);
 
                         // Corners come from cos/sin products; the sign pattern matches the y-down
                         // screen with counter-clockwise degrees.
-                        float ax = -w2 * ic, bx = (imgwidth - w2) * ic;
-                        float ay = -h2 * ic, by = (imgheight - h2) * ic;
-                        float cx = -w2 * is1, dx = (imgwidth - w2) * is1;
-                        float cy = -h2 * is1, dy = (imgheight - h2) * is1;
+                        float ax = -w2 * cosine, bx = (imgwidth - w2) * cosine;
+                        float ay = -h2 * cosine, by = (imgheight - h2) * cosine;
+                        float cx = -w2 * sine, dx = (imgwidth - w2) * sine;
+                        float cy = -h2 * sine, dy = (imgheight - h2) * sine;
                         float px = _x + p.X, py = _y + p.Y;
 
                         // Two triangles 0-1-2 and 3-4-5 share corners: 0 and 5 are top-left, 2 and
@@ -912,7 +912,7 @@ namespace ParticleSystemEditor.Rendering
             }//for(emitters)
 
             // Leave the renderer in default blending for whatever draws next.
-            if (toggle)
+            if (additiveBlendOn)
             {
                 SetDefaultBlend();
             }

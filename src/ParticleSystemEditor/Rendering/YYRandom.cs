@@ -56,8 +56,8 @@ namespace ParticleSystemEditor.Rendering
 
         public static float DistRandom(float minval, float maxval, SolbeTec.Resources.ePSysDistribution distribution)
         {
-            float num = maxval - minval;
-            if (num <= 0)
+            float range = maxval - minval;
+            if (range <= 0)
             {
                 return minval;
             }
@@ -67,7 +67,7 @@ namespace ParticleSystemEditor.Rendering
             switch (distribution)
             {
                 default: //linear
-                result = (float) (minval + Randd(1) * num);
+                result = (float) (minval + Randd(1) * range);
                 break;
 
                 case SolbeTec.Resources.ePSysDistribution.Gaussian:
@@ -77,7 +77,7 @@ namespace ParticleSystemEditor.Rendering
                 {
                     par = (float) ((Randd(1) - 0.5) * 6);
                 } while (!(Math.Exp(-(par * par) * 0.5f) > Randd(1)));
-                result = minval + (par + 3) * 0.1666666667f * num;
+                result = minval + (par + 3) * 0.1666666667f * range;
                 break;
 
                 case SolbeTec.Resources.ePSysDistribution.Inverse:
@@ -93,7 +93,7 @@ namespace ParticleSystemEditor.Rendering
                     par += 6;
                 }
 
-                result = minval + (par) * 0.1666666667f * num;
+                result = minval + (par) * 0.1666666667f * range;
                 break;
             }
 

@@ -144,11 +144,11 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
         protected override IEnumerable<ResourceBase> GetDirtyControllersForUndo(bool _selectedOnly)
         {
             List<ResourceBase> allControllers = new List<ResourceBase>(this.m_allItemsInCanvas.Count);
-            foreach (CanvasItem ITEM in this.m_allItemsInCanvas)
+            foreach (CanvasItem item in this.m_allItemsInCanvas)
             {
-                if (_selectedOnly == false || ITEM.IsSelected)
+                if (_selectedOnly == false || item.IsSelected)
                 {
-                    var itemControllers = ITEM?.GetUndoControllers();
+                    var itemControllers = item?.GetUndoControllers();
                     if (itemControllers != null)
                     {
                         allControllers.AddRange(itemControllers);
@@ -362,9 +362,9 @@ namespace SolbeTec.Plugins.ParticleSystemEditor
             exportProj.name = "GMPresetParticles";
 
             string projDir = YoYoPath.GetDirectoryName(currentProj.pathToYYP.String);
-            var _path = YoYoPath.Combine(presetsFolder, exportProj.name, exportProj.GetPath());
-            exportProj.pathToYYP = _path;
-            string destDir = YoYoPath.GetDirectoryName(_path);
+            var yypPath = YoYoPath.Combine(presetsFolder, exportProj.name, exportProj.GetPath());
+            exportProj.pathToYYP = yypPath;
+            string destDir = YoYoPath.GetDirectoryName(yypPath);
 
             var particleResources = currentProj.GetResourcesByType<GMParticleSystem>();
             var spritesToCopy = new List<GMSprite>();
